@@ -34,8 +34,8 @@ namespace ECOPatchEcodb
             }
         }
 
-        static string DBPath = @"Data\ecodb.sqlite";
-        static string Backup = @"Data\Backup";
+        static string DBPath = Path.Combine("Data", "ecodb.sqlite");
+        static string Backup = Path.Combine("Data", "Backup");
         const string welvitecECOPlatformServiceName = "welvitecECOPlatform";
 
         /// <summary>

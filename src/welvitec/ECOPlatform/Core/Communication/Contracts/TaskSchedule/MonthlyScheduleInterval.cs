@@ -172,8 +172,7 @@ namespace welvitec.ECOPlatform.Core.Communication.Contracts.TaskSchedule
             var timeWithCurrentDateLocal = nowLocal.Add(localTime);
             var utcWithTimeEqualsLocal = timeWithCurrentDateLocal.ToUniversalTime();
 
-            // Difference of weekday numbers, so it can be -6 or 6 across a Saturday/Sunday
-            // boundary rather than ±1.
+            // Difference in calendar days between the local and universal dates: -1, 0 or 1.
             int dayOffset = CalcDayOffset(timeWithCurrentDateLocal, utcWithTimeEqualsLocal);
 
             return new MonthlyScheduleInterval(SelectedDays.Select(w => GetDay(w, dayOffset, false)).ToArray()
@@ -182,7 +181,7 @@ namespace welvitec.ECOPlatform.Core.Communication.Contracts.TaskSchedule
 
         public static int CalcDayOffset(DateTime localTime, DateTime utcTime)
         {
-            return (int)utcTime.DayOfWeek - (int)localTime.DayOfWeek;
+            return (utcTime.Date - localTime.Date).Days;
         }
         public static int GetDay(int day, int offset, bool toUtc)
         {

@@ -53,9 +53,8 @@ namespace welvitec.ECOPlatform.Core.Communication.Contracts.TaskSchedule
 
         protected DateTime ToUtc(DateTime dateTime, TimeSpan offset)
         {
-            // Uses only the hours, minutes and millisecond parts of offset; days and seconds are
-            // not reversed.
-            return dateTime.Add(new TimeSpan(offset.Hours * -1, offset.Minutes * -1, offset.Milliseconds * -1));
+            // Uses only the hours, minutes and seconds parts of offset; days are not reversed.
+            return dateTime.Add(new TimeSpan(offset.Hours * -1, offset.Minutes * -1, offset.Seconds * -1));
         }
         protected DateTime ToUserTime(DateTime dateTime, TimeSpan offset)
         {
@@ -95,8 +94,9 @@ namespace welvitec.ECOPlatform.Core.Communication.Contracts.TaskSchedule
         {
             var baseUtcOffset = TimeZoneInfo.Local.BaseUtcOffset;
             var result = timeSpan.Subtract(baseUtcOffset);  //adapt UTC
-            // Drops whole days, so a negative or over-24h result keeps only its hour, minute and
-            // second parts. 01:00 at UTC+2 gives -01:00, not 23:00.
+            // A negative result wraps into the day before: 01:00 at UTC+2 gives 23:00. Whole days
+            // are dropped, so an over-24h result keeps only its hour, minute and second parts.
+            if (result < TimeSpan.Zero) result = result.Add(TimeSpan.FromDays(1));
             return new TimeSpan(result.Hours, result.Minutes, result.Seconds);
         }
 
