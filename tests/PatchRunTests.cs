@@ -93,6 +93,30 @@ namespace ECOPatchEcodb.Tests
         }
 
         [Fact]
+        public void ServiceIsRestartedAfterAFailureAndRowsAreKeptWhileItDoesNotStop()
+        {
+            Prepare(true, true);
+            using (var conn = new SQLiteConnection("data source=" + DbPath))
+            {
+                conn.Open();
+                using (var command = conn.CreateCommand())
+                {
+                    command.CommandText = "INSERT INTO tTaskSchedules (ScheduleTime) VALUES ('Hourly/Times=01:00:00')";
+                    command.ExecuteNonQuery();
+                }
+            }
+            Assert.Throws<TargetInvocationException>(() => RunTool());
+            Assert.Equal("Running", File.ReadAllText(ServicePath));
+
+            Prepare(true, true);
+            File.WriteAllText(ServicePath, "StopPending");
+            var rows = Rows();
+            var output = RunTool();
+            Assert.Contains("was not stopped", output);
+            Assert.Equal(rows, Rows());
+        }
+
+        [Fact]
         public void MissingServiceIsReportedAndTheRowsStillPatched()
         {
             Prepare(true, false);

@@ -35,6 +35,7 @@ namespace ECOPatchEcodb.Tests
             Assert.Equal(Utc(11, 30, 3), Parse("Monthly/Days=15,31/EndOfMonth=True/Time=03:00:00").GetNextRunTime(Utc(11, 20, 0), sunday));
             Assert.Equal(Utc(12, 31, 22), Parse("Monthly/Days=1/EndOfMonth=False/Time=22:00:00/Offset=02:00:00").GetNextRunTime(sunday, sunday));
             Assert.Equal(Utc(12, 13, 7, 30), Parse("Periodical/Offset=01:00:00/Interval=04:00:00").GetNextRunTime(Utc(12, 13, 6, 30), sunday));
+            Assert.Equal(Utc(12, 13, 19, 30), Parse("Periodical/Offset=01:00:00/Interval=04:00:00").GetNextRunTime(Utc(12, 13, 19), sunday));
             Assert.Equal(DateTime.MaxValue, Parse("None").GetNextRunTime(sunday, sunday));
 
             var runOnce = Parse("RunOnce/Event=OnStart/Offset=00:05:00");
@@ -44,6 +45,7 @@ namespace ECOPatchEcodb.Tests
             var agent = new WelvitecAgentScheduleInterval("20;n");
             Assert.Equal(sunday, agent.GetNextRunTime(sunday, sunday));
             Assert.Equal(Utc(12, 13, 10, 40), agent.GetNextRunTime(Utc(12, 13, 10, 30), sunday));
+            Assert.Equal(DateTime.MaxValue, new WelvitecAgentScheduleInterval("2").GetNextRunTime(Utc(12, 13, 10, 30), sunday));
         }
 
         [Theory]

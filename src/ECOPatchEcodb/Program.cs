@@ -60,25 +60,36 @@ namespace ECOPatchEcodb
 
                     Console.WriteLine(string.Format("Starting: path ecodb [{0}]", originalPath));
 
-                    // Passing true asks for a stop; the same helper with false starts the service
-                    // again.
-                    StartStopService(welvitecECOPlatformServiceName, true);
-                    // Journal mode is off, so an interrupted update has no rollback journal; the
-                    // backup taken above is the only way back.
-                    var connStr = string.Format("data source={0};Journal Mode=Off; Pooling=True; Max Pool Size=100; Temp Store=Memory;", originalPath);
-                    var descriptors = PathECODb(connStr);
-                    int patchedCount = 0;
-                    foreach (var descriptor in descriptors)
+                    try
                     {
-                        // Each row opens its own connection, so one failing update does not stop
-                        // the remaining rows.
-                        patchedCount += FixProblem(connStr, descriptor);
+                        // Passing true asks for a stop; the same helper with false starts the service
+                        // again. False also comes for a missing or already stopped service, so only a
+                        // service left in another state keeps the rows from being rewritten.
+                        if (!StartStopService(welvitecECOPlatformServiceName, true)
+                            && ServiceController.GetServices(Environment.MachineName).Any(w => w.ServiceName == welvitecECOPlatformServiceName && w.Status != ServiceControllerStatus.Stopped))
+                        {
+                            Console.WriteLine(string.Format("Windows service '{0}' was not stopped, ecodb [{1}] left unpatched", welvitecECOPlatformServiceName, originalPath));
+                            return;
+                        }
+                        // Journal mode is off, so an interrupted update has no rollback journal; the
+                        // backup taken above is the only way back.
+                        var connStr = string.Format("data source={0};Journal Mode=Off; Pooling=True; Max Pool Size=100; Temp Store=Memory;", originalPath);
+                        var descriptors = PathECODb(connStr);
+                        int patchedCount = 0;
+                        foreach (var descriptor in descriptors)
+                        {
+                            // Each row opens its own connection, so one failing update does not stop
+                            // the remaining rows.
+                            patchedCount += FixProblem(connStr, descriptor);
+                        }
+                        Console.WriteLine(string.Format("Completed: patch ecodb [{0}], patched scheduler intervals [{1}]", originalPath, patchedCount));
                     }
-                    Console.WriteLine(string.Format("Completed: patch ecodb [{0}], patched scheduler intervals [{1}]", originalPath, patchedCount));
-
-                    // Reached only if no exception escaped; an exception thrown while reading or
-                    // parsing skips the restart.
-                    StartStopService(welvitecECOPlatformServiceName, false);
+                    finally
+                    {
+                        // Also reached when reading or parsing throws, so the service is not left
+                        // stopped.
+                        StartStopService(welvitecECOPlatformServiceName, false);
+                    }
                 }
                 else
                 {
@@ -148,8 +159,7 @@ namespace ECOPatchEcodb
             }
         }
         /// <summary>
-        /// Returns 1 when a row qualifies for rewriting, 0 otherwise; the count rises even if the
-        /// save then fails.
+        /// Returns 1 when a row qualifies for rewriting and its save succeeds, 0 otherwise.
         /// </summary>
         private static int FixProblem(string path, SchedulerDescriptor descriptor)
         {
@@ -161,11 +171,11 @@ namespace ECOPatchEcodb
             {
                 var dailyInterval = settingItem as DailyLocalScheduleInterval;
                 var newDescriptor = dailyInterval.ToString();
-                patchedCount++;
                 try
                 {
                     Console.WriteLine("Starting: change [{0}] to [{1}]", descriptor.ScheduleTime, newDescriptor.ToString());
                     SaveNewInterval(path, descriptor.Id, newDescriptor);
+                    patchedCount++;
                     Console.WriteLine("Completed: succeesfuly");
 
                 }
@@ -180,11 +190,11 @@ namespace ECOPatchEcodb
                 // ToString writes the "Weekly" type name, so the rewritten row no longer starts
                 // with "WeeklyLocal".
                 var newDescriptor = weeklyInterval.ToString();
-                patchedCount++;
                 try
                 {
                     Console.WriteLine("Starting: change [{0}] to [{1}]", descriptor.ScheduleTime, newDescriptor);
                     SaveNewInterval(path, descriptor.Id, newDescriptor);
+                    patchedCount++;
                     Console.WriteLine("Completed: succeesfuly");
 
                 }
@@ -294,8 +304,7 @@ namespace ECOPatchEcodb
 
                 Console.WriteLine(string.Format("Windows service has status [{0}]", service.Status));
 
-                // Paused, pending-start and other states fall through untouched, so a stop request
-                // then proceeds with the service still running.
+                // Paused, pending-start and other states fall through untouched and give false.
                 switch (service.Status)
                 {
                     case ServiceControllerStatus.Stopped:

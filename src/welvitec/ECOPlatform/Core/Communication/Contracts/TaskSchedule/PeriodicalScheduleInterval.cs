@@ -55,8 +55,8 @@ namespace welvitec.ECOPlatform.Core.Communication.Contracts.TaskSchedule
             long IntervalTicks = Interval.Ticks;
             long shiftedNowTicks = GetSheduleRunTime(nowLocal, new TimeSpan(0)).Ticks + Offset.Ticks;
             // Example: offset 1h, interval 4h, local time 06:30 gives 1 cycle past 01:00 plus 1,
-            // so the next run is 09:00 local.
-            long cycleCount = (nowLocal.Ticks - shiftedNowTicks < 0 ? 0 : nowLocal.Ticks - shiftedNowTicks) / IntervalTicks + 1;
+            // so the next run is 09:00 local; before 01:00 the next run is 01:00 itself.
+            long cycleCount = nowLocal.Ticks - shiftedNowTicks < 0 ? 0 : (nowLocal.Ticks - shiftedNowTicks) / IntervalTicks + 1;
 
             // A zero Interval divides by zero above.
             return new DateTime(shiftedNowTicks + IntervalTicks * cycleCount, DateTimeKind.Local).ToUniversalTime();

@@ -163,7 +163,7 @@ namespace welvitec.ECOPlatform.Core.Communication.Contracts.TaskSchedule
             // weekdays moved to match.
             var time = Time; //localtime
             var localTime = DateTime.Now.Date.Add(time); //localtime
-            var utcTime = localTime.ToUniversalTime(); //utctime
+            var utcTime = ToUniversalTimeWithoutDTO(localTime); //utctime, by the standard offset as AdaptUTC
             var dayOffset = CalcDayOffset(localTime, utcTime);
 
             return new WeeklyScheduleInterval(SelectedDays.Select(w => GetDayOfWeek(w, dayOffset, true)).ToArray(),

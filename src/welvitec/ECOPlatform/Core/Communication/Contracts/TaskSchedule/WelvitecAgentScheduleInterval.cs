@@ -107,8 +107,11 @@ namespace welvitec.ECOPlatform.Core.Communication.Contracts.TaskSchedule
             {
                 long IntervalTicks = this.Interval.Ticks;
                 long shiftedNowTicks = now.Ticks - currentRunTime.Ticks;
-                // A zero Interval divides by zero here when now is after the current run. Example:
-                // 30 minutes past with a 20-minute interval gives 2 cycles, i.e. 40 minutes after.
+                // A zero Interval (text without a valid count;unit) has no run after the current one,
+                // like a run-once schedule that is done.
+                if (IntervalTicks == 0 && shiftedNowTicks >= 0) return DateTime.MaxValue;
+                // Example: 30 minutes past with a 20-minute interval gives 2 cycles, i.e. 40 minutes
+                // after.
                 long cycleCount = shiftedNowTicks < 0 ? 0 : shiftedNowTicks / IntervalTicks + 1;
                  DateTime nextRun = new DateTime(currentRunTime.Ticks + IntervalTicks * cycleCount, DateTimeKind.Utc).ToUniversalTime();
 
