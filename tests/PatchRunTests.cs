@@ -101,7 +101,8 @@ namespace ECOPatchEcodb.Tests
                 conn.Open();
                 using (var command = conn.CreateCommand())
                 {
-                    command.CommandText = "INSERT INTO tTaskSchedules (ScheduleTime) VALUES ('Hourly/Times=01:00:00')";
+                    command.CommandText = "INSERT INTO tTaskSchedules (ScheduleTime) VALUES (@scheduleTime)";
+                    command.Parameters.AddWithValue("@scheduleTime", "Hourly/Times=01:00:00");
                     command.ExecuteNonQuery();
                 }
             }
