@@ -74,7 +74,7 @@ namespace ECOPatchEcodb
                         // Journal mode is off, so an interrupted update has no rollback journal; the
                         // backup taken above is the only way back.
                         var connStr = string.Format("data source={0};Journal Mode=Off; Pooling=True; Max Pool Size=100; Temp Store=Memory;", originalPath);
-                        var descriptors = PathECODb(connStr);
+                        var descriptors = ReadSchedulerDescriptors(connStr);
                         int patchedCount = 0;
                         foreach (var descriptor in descriptors)
                         {
@@ -108,10 +108,10 @@ namespace ECOPatchEcodb
         /// Reads every schedule row into memory before any update, so no reader is open while rows
         /// are rewritten.
         /// </summary>
-        private static SchedulerDescriptor[] PathECODb(string path)
+        private static SchedulerDescriptor[] ReadSchedulerDescriptors(string connectionString)
         {
             var descriptors = new List<SchedulerDescriptor>();
-            using (var conn = new SQLiteConnection(path))
+            using (var conn = new SQLiteConnection(connectionString))
             {
                 conn.Open();
 
@@ -142,9 +142,9 @@ namespace ECOPatchEcodb
         /// Writes the new schedule text back to the row with the given Id; an Id matching no row
         /// changes nothing.
         /// </summary>
-        private static void SaveNewInterval(string path, long id, string descriptor)
+        private static void SaveNewInterval(string connectionString, long id, string scheduleTime)
         {
-            using (var conn = new SQLiteConnection(path))
+            using (var conn = new SQLiteConnection(connectionString))
             {
                 conn.Open();
 
@@ -152,7 +152,7 @@ namespace ECOPatchEcodb
                 {
                     // Schedules
                     command.CommandText = "UPDATE tTaskSchedules set ScheduleTime=@scheduleTime where Id=@id";
-                    command.Parameters.AddWithValue("@scheduleTime", descriptor);
+                    command.Parameters.AddWithValue("@scheduleTime", scheduleTime);
                     command.Parameters.AddWithValue("@id", id);
                     command.ExecuteNonQuery();
                 }
@@ -161,7 +161,7 @@ namespace ECOPatchEcodb
         /// <summary>
         /// Returns 1 when a row qualifies for rewriting and its save succeeds, 0 otherwise.
         /// </summary>
-        private static int FixProblem(string path, SchedulerDescriptor descriptor)
+        private static int FixProblem(string connectionString, SchedulerDescriptor descriptor)
         {
             var patchedCount = 0;
             // AdaptToDTO has already run here, so a local daily schedule's times arrive converted
@@ -173,8 +173,8 @@ namespace ECOPatchEcodb
                 var newDescriptor = dailyInterval.ToString();
                 try
                 {
-                    Console.WriteLine("Starting: change [{0}] to [{1}]", descriptor.ScheduleTime, newDescriptor.ToString());
-                    SaveNewInterval(path, descriptor.Id, newDescriptor);
+                    Console.WriteLine("Starting: change [{0}] to [{1}]", descriptor.ScheduleTime, newDescriptor);
+                    SaveNewInterval(connectionString, descriptor.Id, newDescriptor);
                     patchedCount++;
                     Console.WriteLine("Completed: succeesfuly");
 
@@ -193,7 +193,7 @@ namespace ECOPatchEcodb
                 try
                 {
                     Console.WriteLine("Starting: change [{0}] to [{1}]", descriptor.ScheduleTime, newDescriptor);
-                    SaveNewInterval(path, descriptor.Id, newDescriptor);
+                    SaveNewInterval(connectionString, descriptor.Id, newDescriptor);
                     patchedCount++;
                     Console.WriteLine("Completed: succeesfuly");
 
@@ -222,7 +222,7 @@ namespace ECOPatchEcodb
             var providerClasses = GetDerivedTypes(typeof(ScheduleInterval)).Where(t => t.IsClass);
             if (providerClasses == null || providerClasses.Count() == 0) throw new Exception("Nothing schedule interval classes found");
 
-            var scheduleIntervalClassName = parts[0].ToString() + "ScheduleInterval";
+            var scheduleIntervalClassName = parts[0] + "ScheduleInterval";
 
             var scheduleIntervalClass = providerClasses.FirstOrDefault(t => t.Name == scheduleIntervalClassName);
             if (scheduleIntervalClass == null) throw new Exception("Can't instantiate schedule interval by [" + parts[0] + "] type because [" + scheduleIntervalClassName + "] class not found");
