@@ -53,11 +53,11 @@ namespace welvitec.ECOPlatform.Core.Communication.Contracts.TaskSchedule
         public override DateTime GetNextRunTime(DateTime now, DateTime currentRunTime)
         {
             var currentDayIntervals = SelectedTimes.Select(s => GetSheduleRunTime(now, s)).ToList();
-            var result = SelectedTimes.Select(s => GetSheduleRunTime(now.AddDays(1), s)).ToList();
-            var result3 = SelectedTimes.Select(s => GetSheduleRunTime(now.AddDays(2), s)).ToList();
+            var nextDayIntervals = SelectedTimes.Select(s => GetSheduleRunTime(now.AddDays(1), s)).ToList();
+            var dayAfterNextIntervals = SelectedTimes.Select(s => GetSheduleRunTime(now.AddDays(2), s)).ToList();
 
-            currentDayIntervals.AddRange(result);
-            currentDayIntervals.AddRange(result3);
+            currentDayIntervals.AddRange(nextDayIntervals);
+            currentDayIntervals.AddRange(dayAfterNextIntervals);
 
             return GetSheduleNearestTime(now, currentDayIntervals);
         }

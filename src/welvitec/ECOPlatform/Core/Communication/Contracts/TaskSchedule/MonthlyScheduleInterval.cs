@@ -76,9 +76,9 @@ namespace welvitec.ECOPlatform.Core.Communication.Contracts.TaskSchedule
         {
             if (Offset.HasValue)
             {
-                var nowWithOffset = ToUserTime(GetSheduleRunTime(now, Time), Offset.Value);                
-                var currentRunTimeWithOffset = ToUserTime(now, Offset.Value);
-                var nextRunTime = GetNextRunTime(currentRunTimeWithOffset, nowWithOffset.TimeOfDay, this);
+                var runTimeWithOffset = ToUserTime(GetSheduleRunTime(now, Time), Offset.Value);                
+                var nowWithOffset = ToUserTime(now, Offset.Value);
+                var nextRunTime = GetNextRunTime(nowWithOffset, runTimeWithOffset.TimeOfDay, this);
                 return ToUtc(nextRunTime, Offset.Value);
             }
             else

@@ -71,9 +71,9 @@ namespace welvitec.ECOPlatform.Core.Communication.Contracts.TaskSchedule
                 // Times are shifted into the user's clock, the next slot is found there, then
                 // shifted back. With Offset 2h and Time 22:00, the slot is found at 00:00 user
                 // time.
-                var toUserTime = ToUserTime(GetSheduleRunTime(now, Time), Offset.Value);
-                var now1 = ToUserTime(now, Offset.Value);
-                var nextRunTimeByInterval = GetNextRunTime(now1, toUserTime.TimeOfDay, this);
+                var runTimeWithOffset = ToUserTime(GetSheduleRunTime(now, Time), Offset.Value);
+                var nowWithOffset = ToUserTime(now, Offset.Value);
+                var nextRunTimeByInterval = GetNextRunTime(nowWithOffset, runTimeWithOffset.TimeOfDay, this);
                 return ToUtc(nextRunTimeByInterval, Offset.Value);
             }
             

@@ -51,13 +51,13 @@ namespace welvitec.ECOPlatform.Core.Communication.Contracts.TaskSchedule
         /// Text without ';' or with an unknown unit gives zero; an unparsable count also counts as
         /// zero. Example: "2;h" gives two hours, "1;ww" 168 hours.
         /// </summary>
-        public static TimeSpan WelvitecAgentStringToIntreval(string iaItreval)
+        public static TimeSpan WelvitecAgentStringToIntreval(string intervalText)
         {
             TimeSpan welvitecAgentInterval = TimeSpan.Zero;
 
-            if (iaItreval.Contains<char>(';'))
+            if (intervalText.Contains(';'))
             {
-                string[] sa = iaItreval.Split(';');
+                string[] sa = intervalText.Split(';');
 
                 switch (sa[1])
                 {
