@@ -65,7 +65,7 @@ namespace welvitec.ECOPlatform.Core.Communication.Contracts.TaskSchedule
         public override string ToString()
         {
             // Example: times 08:00 and 20:00 give "Daily/Times=08:00:00,20:00:00".
-            return TypeName + "/" + SelectedTimesName + "=" + string.Join(",", SelectedTimes.Select(s => s));
+            return TypeName + "/" + SelectedTimesName + "=" + string.Join(",", SelectedTimes);
         }
 
         /// <summary>

@@ -53,7 +53,7 @@ namespace welvitec.ECOPlatform.Core.Communication.Contracts.TaskSchedule
         {
             var nowLocal = now.ToLocalTime();
             long IntervalTicks = Interval.Ticks;
-            long shiftedNowTicks = GetSheduleRunTime(nowLocal, new TimeSpan(0)).Ticks + Offset.Ticks;
+            long shiftedNowTicks = GetSheduleRunTime(nowLocal, TimeSpan.Zero).Ticks + Offset.Ticks;
             // Example: offset 1h, interval 4h, local time 06:30 gives 1 cycle past 01:00 plus 1,
             // so the next run is 09:00 local; before 01:00 the next run is 01:00 itself.
             long cycleCount = nowLocal.Ticks - shiftedNowTicks < 0 ? 0 : (nowLocal.Ticks - shiftedNowTicks) / IntervalTicks + 1;

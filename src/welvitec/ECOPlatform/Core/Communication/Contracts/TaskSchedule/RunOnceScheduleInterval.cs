@@ -70,14 +70,11 @@ namespace welvitec.ECOPlatform.Core.Communication.Contracts.TaskSchedule
 
         public override string ToString()
         {
-            var nowDate = DateTime.Now;
-            var date = new DateTime(nowDate.Year, nowDate.Month, nowDate.Day);
-
             return TypeName + "/" +
                    RunOnceScheduleTypeName + "=" +
                    RunOnceScheduleType + "/" +
                    OffsetName + "=" +
-                   Offset ;
+                   Offset;
         }
 
         public bool IsDone

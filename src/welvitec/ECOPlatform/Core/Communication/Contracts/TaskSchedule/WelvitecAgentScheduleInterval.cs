@@ -62,25 +62,25 @@ namespace welvitec.ECOPlatform.Core.Communication.Contracts.TaskSchedule
                 switch (sa[1])
                 {
                     case (WelvitecAgentMinutesName):
-                        int minutes = 0; ;
+                        int minutes = 0;
                         int.TryParse(sa[0], out minutes);
                         welvitecAgentInterval = new TimeSpan(0, minutes, 0);
                         break;
 
                     case (WelvitecAgentHoursName):
-                        int hours = 0; ;
+                        int hours = 0;
                         int.TryParse(sa[0], out hours);
                         welvitecAgentInterval = new TimeSpan(hours, 0, 0);
                         break;
 
                     case (WelvitecAgentDailyName):
-                        int days = 0; ;
+                        int days = 0;
                         int.TryParse(sa[0], out days);
                         welvitecAgentInterval = new TimeSpan(days * 24, 0, 0);
                         break;
 
                     case (WelvitecAgentWeeklyName):
-                        int week = 0; ;
+                        int week = 0;
                         int.TryParse(sa[0], out week);
                         welvitecAgentInterval = new TimeSpan(24 * 7 * week, 0, 0);
                         break;
@@ -96,9 +96,7 @@ namespace welvitec.ECOPlatform.Core.Communication.Contracts.TaskSchedule
             // GetSheduleRunTime.
             if (currentRunTime == now)
             {
-                long IntervalTicks = this.Interval.Ticks;
                 long shiftedNowTicks = this.GetSheduleRunTime(currentRunTime, currentRunTime.TimeOfDay).Ticks;
-
 
                 _correctRunningDateTime = new DateTime(shiftedNowTicks, DateTimeKind.Utc).ToUniversalTime();
                 return _correctRunningDateTime;
@@ -113,7 +111,7 @@ namespace welvitec.ECOPlatform.Core.Communication.Contracts.TaskSchedule
                 // Example: 30 minutes past with a 20-minute interval gives 2 cycles, i.e. 40 minutes
                 // after.
                 long cycleCount = shiftedNowTicks < 0 ? 0 : shiftedNowTicks / IntervalTicks + 1;
-                 DateTime nextRun = new DateTime(currentRunTime.Ticks + IntervalTicks * cycleCount, DateTimeKind.Utc).ToUniversalTime();
+                DateTime nextRun = new DateTime(currentRunTime.Ticks + IntervalTicks * cycleCount, DateTimeKind.Utc).ToUniversalTime();
 
                 return nextRun;
             }
